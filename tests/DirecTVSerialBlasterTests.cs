@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Ports;
 using System.Threading;
 using System.Threading.Tasks;
-using HDPVRIrBlasterBridge;
 using Xunit;
 
 namespace HDPVRIrBlasterBridge.Tests
