@@ -74,7 +74,10 @@ namespace HDPVRIrBlasterBridge
 			if (config.AppSettings.Settings.AllKeys.Contains("readTimeout"))
 			{
 				var readTimeOutString = config.AppSettings.Settings["readTimeout"].Value;
-				int.TryParse(readTimeOutString, out readTimeOut);
+				if (!int.TryParse(readTimeOutString, out readTimeOut))
+				{
+					readTimeOut = 1500;
+				}
 			}
 			Debug.WriteLine("Read Time Out: {0}", (object)readTimeOut);
 
@@ -82,7 +85,10 @@ namespace HDPVRIrBlasterBridge
 			if (config.AppSettings.Settings.AllKeys.Contains("writeTimeOut"))
 			{
 				var writeTimeOutString = config.AppSettings.Settings["writeTimeOut"].Value;
-				int.TryParse(writeTimeOutString, out writeTimeOut);
+				if (!int.TryParse(writeTimeOutString, out writeTimeOut))
+				{
+					writeTimeOut = 1500;
+				}
 			}
 			Debug.WriteLine("Write Time Out: {0}", (object)writeTimeOut);
 

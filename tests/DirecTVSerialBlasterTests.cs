@@ -32,16 +32,18 @@ namespace HDPVRIrBlasterBridge.Tests
 			return string.Format("<add key=\"{0}\" value=\"{1}\" />", key, value);
 		}
 
-		[Fact]
-		public void OpeningPassesTheSettingsToThePort()
+		[Theory]
+		[InlineData("2000", 2000)]
+		[InlineData("soon", 1500)]
+		public void OpeningPassesTheSettingsToThePort(string readTimeout, int expectedReadTimeout)
 		{
-			var path = WriteConfig(Setting("comPort", " 3 ") + Setting("baudRate", "fast") + Setting("readTimeout", "2000"));
+			var path = WriteConfig(Setting("comPort", " 3 ") + Setting("baudRate", "fast") + Setting("readTimeout", readTimeout));
 			using (new DirecTVSerialBlaster(path))
 			{
 				var port = Receiver.At("COM3").Port;
 				Assert.True(port.IsOpen);
 				Assert.Equal(9600, port.BaudRate);
-				Assert.Equal(2000, port.ReadTimeout);
+				Assert.Equal(expectedReadTimeout, port.ReadTimeout);
 				Assert.Equal(1500, port.WriteTimeout);
 			}
 		}
