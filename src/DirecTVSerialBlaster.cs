@@ -59,14 +59,14 @@ namespace HDPVRIrBlasterBridge
 				throw new ApplicationException(string.Format("Specified COM port does not exist: 'COM{0}'", comPort.Trim()));
 			}
 
-			var baudeRate = 9600;
+			var baudRate = 9600;
 			if (config.AppSettings.Settings.AllKeys.Contains("baudRate"))
 			{
 				var baudRateString = config.AppSettings.Settings["baudRate"].Value;
 				// A non-numeric baud rate falls back to 9600 instead of failing construction.
-				if (!int.TryParse(baudRateString, out baudeRate))
+				if (!int.TryParse(baudRateString, out baudRate))
 				{
-					baudeRate = 9600;
+					baudRate = 9600;
 				}
 			}
 
@@ -94,7 +94,7 @@ namespace HDPVRIrBlasterBridge
 
 			// The receiver link is fixed at 8 data bits, no parity and one stop bit. Only the
 			// speed and timeouts come from configuration.
-			_serialPort = new SerialPort(string.Format("COM{0}", comPort.Trim()), baudeRate, Parity.None, 8, StopBits.One)
+			_serialPort = new SerialPort(string.Format("COM{0}", comPort.Trim()), baudRate, Parity.None, 8, StopBits.One)
 				{
 					ReadTimeout = readTimeOut, WriteTimeout = writeTimeOut
 				};
