@@ -79,7 +79,7 @@ namespace HDPVRIrBlasterBridge
 					readTimeOut = 1500;
 				}
 			}
-			Debug.WriteLine("Read Time Out: {0}", (object)readTimeOut);
+			Debug.WriteLine("Read Time Out: {0}", readTimeOut);
 
 			var writeTimeOut = 1500;
 			if (config.AppSettings.Settings.AllKeys.Contains("writeTimeOut"))
@@ -90,7 +90,7 @@ namespace HDPVRIrBlasterBridge
 					writeTimeOut = 1500;
 				}
 			}
-			Debug.WriteLine("Write Time Out: {0}", (object)writeTimeOut);
+			Debug.WriteLine("Write Time Out: {0}", writeTimeOut);
 
 			// The receiver link is fixed at 8 data bits, no parity and one stop bit. Only the
 			// speed and timeouts come from configuration.
